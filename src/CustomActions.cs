@@ -88,21 +88,21 @@ namespace ALRINO
       {
         base.Commit(savedState);
 
-        RegistryKey telvetia_key = null;
+        RegistryKey uninstall_key = null;
         try
         {
-          telvetia_key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall",
+          uninstall_key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall",
             RegistryKeyPermissionCheck.ReadWriteSubTree);
           // DeleteSubKeyTree throws when the entry is absent; the catch treats that as nothing to
           // remove.
-          telvetia_key.DeleteSubKeyTree("PinPoint Astrometric Engine");
+          uninstall_key.DeleteSubKeyTree("PinPoint Astrometric Engine");
         }
         catch (Exception)
         {
         }
         finally
         {
-          if (telvetia_key != null) telvetia_key.Close();
+          if (uninstall_key != null) uninstall_key.Close();
         }
 
         // Directory structure is platform dependent, haven't found a good SpecialDirectories property for this.
